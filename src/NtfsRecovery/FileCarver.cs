@@ -624,7 +624,9 @@ namespace NtfsRecovery
             long reserved = r.U32LE(s + 6);
             long offset = r.U32LE(s + 10);
             long header = r.U32LE(s + 14);
-            long width = r.I32LE(s + 18);
+            // The 12-byte core header holds a 16-bit width at offset 18; the longer headers hold a
+            // signed 32-bit width there.
+            long width = header == 12 ? r.U16LE(s + 18) : r.I32LE(s + 18);
             bool known = header == 12 || header == 40 || header == 52 || header == 56 || header == 64 || header == 108 || header == 124;
             if (reserved != 0 || !known || offset < 14 + header || size <= offset || size > 512L << 20
                 || width <= 0 || width > 65535)
@@ -967,8 +969,9 @@ namespace NtfsRecovery
                 {
                     position += 20;
                 }
-                else if (head == 0x08074B50)
+                else if (head == 0x05054B50)
                 {
+                    // The central directory's digital signature: 6 bytes and its stated data size.
                     position += 6 + r.U16LE(position + 4);
                 }
                 else if (head == 0x06054B50)

@@ -78,7 +78,7 @@ namespace NtfsRecovery
             info.IsDirectory = (flags & 0x0002) != 0;
             // A zero base reference marks a base record; an extension record points back at its
             // base.
-            info.IsBaseRecord = baseRecordNumber == 0;
+            info.IsBaseRecord = baseRecordReference == 0;
             info.BaseRecordNumber = baseRecordNumber;
 
             // Data is decoded only for deleted files that own their data, or when forced, as for
