@@ -80,7 +80,7 @@ function appClearResults(title, detail) {
 function appSetProgress(current, total, label) {
     var percent = total > 0 ? Math.min(100, Math.round(current * 100 / total)) : 0;
     $("progressBar").style.width = percent + "%";
-    setText("progressLabel", label + " " + percent + "%");
+    setText("progressLabel", total > 0 ? label + " " + percent + "%" : "");
 }
 
 function appLogBatch(text) {

@@ -1,0 +1,67 @@
+/*
+ * The window jobs that run under Mono with Xvfb: the drive list, the remembered settings, and
+ * maximize, restore and close. The page is not drawn here, so the tests call UiBridge as the page
+ * would. Minimizing needs a window manager, which Xvfb lacks.
+ */
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Reflection;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Xunit;
+
+namespace DeletedFileRecoveryHtml.Tests
+{
+    public class ShellTests
+    {
+        /// <summary>The program's window and its bridge, made as the program makes them.</summary>
+        private static UiBridge NewBridge(out Form shell)
+        {
+            shell = (Form)Activator.CreateInstance(typeof(UiBridge).Assembly.GetType("DeletedFileRecoveryHtml.RecoveryShell"), true);
+            return (UiBridge)Activator.CreateInstance(typeof(UiBridge), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { shell }, null);
+        }
+
+        [Fact]
+        public void DriveListNamesTheFixedRootDrive()
+        {
+            Form shell;
+            string json = NewBridge(out shell).GetDrives();
+            List<Dictionary<string, object>> drives = new JavaScriptSerializer().Deserialize<List<Dictionary<string, object>>>(json);
+            Dictionary<string, object> root = drives.Find(drive => (string)drive["root"] == "/");
+            Assert.NotNull(root);
+            Assert.Equal(false, root["removable"]);
+            Assert.NotEqual("RAW / unreadable", root["format"]);
+            Assert.NotEqual(string.Empty, root["size"]);
+            Assert.True(root.ContainsKey("label"));
+        }
+
+        [Fact]
+        public void SettingsAreRememberedForTheNextRun()
+        {
+            Form shell;
+            NewBridge(out shell).SetSetting("outputPath", @"D:\Saved");
+            UiBridge nextRun = NewBridge(out shell);
+            Assert.Equal(@"D:\Saved", nextRun.GetSetting("outputPath"));
+            Assert.Equal(string.Empty, nextRun.GetSetting("neverSet"));
+        }
+
+        [Fact]
+        public void MaximizeFillsTheWorkingAreaRestoreReturnsAndCloseEnds()
+        {
+            Form shell;
+            UiBridge bridge = NewBridge(out shell);
+            shell.Show();
+            Application.DoEvents();
+            Rectangle normal = shell.Bounds;
+            bridge.MaximizeRestoreWindow();
+            Assert.Equal(Screen.FromControl(shell).WorkingArea, shell.Bounds);
+            Assert.Equal(0, shell.Padding.All);
+            bridge.MaximizeRestoreWindow();
+            Assert.Equal(normal, shell.Bounds);
+            Assert.NotEqual(0, shell.Padding.All);
+            bridge.CloseWindow();
+            Assert.True(shell.IsDisposed);
+        }
+    }
+}
