@@ -47,6 +47,26 @@ namespace DeletedFileRecoveryHtml.Tests
         }
 
         [Fact]
+        public void EdgesAndCornersResizeAndTheRestIsClientArea()
+        {
+            Form shell;
+            NewBridge(out shell);
+            shell.Show();
+            Application.DoEvents();
+            MethodInfo hitTest = shell.GetType().GetMethod("HitTestNca", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int, int, int> at = delegate(int x, int y)
+            {
+                Point screen = shell.PointToScreen(new Point(x, y));
+                return (int)hitTest.Invoke(shell, new object[] { (IntPtr)((screen.Y << 16) | (screen.X & 0xFFFF)) });
+            };
+            Assert.Equal(10, at(2, 300));
+            Assert.Equal(13, at(10, 2));
+            Assert.Equal(17, at(shell.ClientSize.Width - 1, shell.ClientSize.Height - 1));
+            Assert.Equal(1, at(400, 300));
+            shell.Close();
+        }
+
+        [Fact]
         public void MaximizeFillsTheWorkingAreaRestoreReturnsAndCloseEnds()
         {
             Form shell;

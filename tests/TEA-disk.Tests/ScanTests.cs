@@ -138,6 +138,21 @@ namespace NtfsRecovery.Tests
         }
 
         [Fact]
+        public void CancelledScanStopsInEveryPass()
+        {
+            CancellationToken cancelled = new CancellationToken(true);
+            using (RawVolume volume = RawVolume.Open(Volumes.Map('N', Volumes.Image("ntfs"))))
+            {
+                Assert.Throws<OperationCanceledException>(() => NtfsVolume.Read(volume, null).ReadFileRecords(null, null, cancelled));
+                Assert.Throws<OperationCanceledException>(() => FileCarver.Carve(volume, volume.GetLength(), null, new HashSet<long>(), @"\\.\N:", "/", new List<RecoveryCandidate>(), null, null, cancelled));
+            }
+            using (RawVolume volume = RawVolume.Open(Volumes.Map('X', Volumes.Image("exfat"))))
+            {
+                Assert.Throws<OperationCanceledException>(() => ExFatVolume.Read(volume, Boot(volume), null).Scan("/", "/", @"\\.\X:", new List<RecoveryCandidate>(), Keys(), null, cancelled));
+            }
+        }
+
+        [Fact]
         public void ScanRefusesBlankSourceAndPathWithoutDriveLetter()
         {
             Assert.Throws<ArgumentException>(() => NtfsRecoveryEngine.Scan(" ", null, null));
