@@ -14,6 +14,7 @@ namespace NtfsRecovery
     internal sealed class VolumeReader
     {
         private const int BlockBytes = 64 * 1024;
+        private static readonly byte[] MarkerPrefix = { 0xFF };
 
         private readonly RawVolume volume;
         /// <summary>
@@ -141,27 +142,15 @@ namespace NtfsRecovery
         /// </summary>
         public long FindJpegMarker(long from, long limit)
         {
-            long last = Math.Min(limit, length) - 2;
-            long pos = Math.Max(0, from);
-            while (pos <= last)
+            // Find keeps the whole one-byte needle before its limit, so limit - 1 leaves room for
+            // the marker byte.
+            for (long at = Find(from, limit - 1, MarkerPrefix); at >= 0; at = Find(at + 1, limit - 1, MarkerPrefix))
             {
-                if (!Load(pos))
-                    return -1;
-                int index = (int)(pos - blockStart);
-                int end = (int)Math.Min(blockLength, last - blockStart + 1);
-                int hit = Array.IndexOf(block, (byte)0xFF, index, end - index);
-                if (hit < 0)
-                {
-                    pos = blockStart + end;
-                    continue;
-                }
-                long at = blockStart + hit;
                 int marker = U8(at + 1);
                 if (marker < 0)
                     return -1;
                 if (marker != 0x00 && marker != 0xFF && (marker < 0xD0 || marker > 0xD7))
                     return at;
-                pos = at + 1;
             }
             return -1;
         }
