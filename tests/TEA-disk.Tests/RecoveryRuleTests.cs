@@ -27,15 +27,15 @@ namespace NtfsRecovery.Tests
         [Fact]
         public void ExistingTargetGetsARecoveredName()
         {
-            using (Volumes.OpenBytes(new byte[4096])) { }
+            string device = Volumes.MapBytes(new byte[4096]);
             RecoveryCandidate candidate = new RecoveryCandidate
             {
-                RecordNumber = 42, RelativePath = @"docs\notes.txt", CanRecover = true, VolumePath = @"\\.\T:",
+                RecordNumber = 42, RelativePath = @"docs\notes.txt", CanRecover = true, VolumePath = device,
                 IsResident = true, ResidentData = new byte[] { 1, 2, 3 }, DataSize = 3
             };
             string output = Volumes.NewFolder();
-            List<RecoveryCandidate> twice = new List<RecoveryCandidate> { candidate, candidate, candidate };
-            Assert.Equal(3, NtfsRecoveryEngine.Recover(twice, output, null, null).Recovered);
+            List<RecoveryCandidate> threeTimes = new List<RecoveryCandidate> { candidate, candidate, candidate };
+            Assert.Equal(3, NtfsRecoveryEngine.Recover(threeTimes, output, null, null).Recovered);
             Assert.True(File.Exists(Path.Combine(output, @"docs\notes.txt")));
             Assert.True(File.Exists(Path.Combine(output, @"docs\notes.recovered-42-1.txt")));
             Assert.True(File.Exists(Path.Combine(output, @"docs\notes.recovered-42-2.txt")));
@@ -44,12 +44,12 @@ namespace NtfsRecovery.Tests
         [Fact]
         public void CancelledRecoveryRemovesItsHalfWrittenFile()
         {
-            using (Volumes.OpenBytes(new byte[8192])) { }
+            string device = Volumes.MapBytes(new byte[8192]);
             CancellationTokenSource cancel = new CancellationTokenSource();
             string output = Volumes.NewFolder();
             // Progress is reported just before each file, so this cancels inside the first copy.
             RecoverySummary summary = NtfsRecoveryEngine.Recover(
-                new List<RecoveryCandidate> { OnVolume(@"\\.\T:", 4096, new DataRun { Lcn = 0, Clusters = 8 }) },
+                new List<RecoveryCandidate> { OnVolume(device, 4096, new DataRun { Lcn = 0, Clusters = 8 }) },
                 output, null, delegate { cancel.Cancel(); }, cancel.Token);
             Assert.True(summary.Cancelled);
             Assert.Equal(0, summary.Recovered);
@@ -60,12 +60,12 @@ namespace NtfsRecovery.Tests
         public void UnreadableClustersAreZeroFilledAndCountedPartial()
         {
             byte[] content = Enumerable.Repeat((byte)0xAB, 4096).ToArray();
-            using (Volumes.OpenBytes(content)) { }
+            string device = Volumes.MapBytes(content);
             string output = Volumes.NewFolder();
             // The second run lies past the end of the 4 KiB volume.
             RecoverySummary summary = NtfsRecoveryEngine.Recover(new List<RecoveryCandidate>
             {
-                OnVolume(@"\\.\T:", 2000, new DataRun { Lcn = 0, Clusters = 2 }, new DataRun { StartVcn = 2, Lcn = 100, Clusters = 2 })
+                OnVolume(device, 2000, new DataRun { Lcn = 0, Clusters = 2 }, new DataRun { StartVcn = 2, Lcn = 100, Clusters = 2 })
             }, output, null, null);
             Assert.Equal(1, summary.Partial);
             Assert.Equal(0, summary.Recovered);

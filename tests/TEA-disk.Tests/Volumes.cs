@@ -48,12 +48,17 @@ namespace NtfsRecovery.Tests
             return @"\\.\" + letter + ":";
         }
 
-        /// <summary>Opens these bytes as the volume behind \\.\T:.</summary>
-        public static RawVolume OpenBytes(byte[] content)
+        /// <summary>Makes these bytes the volume behind \\.\T: and returns that device path.</summary>
+        public static string MapBytes(byte[] content)
         {
             string path = Path.Combine(NewFolder(), "bytes.vol");
             File.WriteAllBytes(path, content);
-            return RawVolume.Open(Map('T', path));
+            return Map('T', path);
+        }
+
+        public static RawVolume OpenBytes(byte[] content)
+        {
+            return RawVolume.Open(MapBytes(content));
         }
 
         /// <summary>
