@@ -382,8 +382,8 @@ namespace DeletedFileRecoveryHtml
         {
             if (busy) return;
 
-            // From here on the output path is only trimmed, made absolute and created; an invalid
-            // path is rejected before anything else is checked.
+            // From here on the output path is only trimmed and made absolute; a path that cannot
+            // be made absolute is rejected before anything else is checked.
             outputPath = (outputPath ?? string.Empty).Trim().Trim('"');
             if (string.IsNullOrWhiteSpace(outputPath))
             {
@@ -395,7 +395,6 @@ namespace DeletedFileRecoveryHtml
             try
             {
                 outputPath = Path.GetFullPath(outputPath);
-                Directory.CreateDirectory(outputPath);
             }
             catch (Exception error)
             {
@@ -427,6 +426,18 @@ namespace DeletedFileRecoveryHtml
                     MessageBoxIcon.Warning,
                     MessageBoxDefaultButton.Button2);
                 if (choice != DialogResult.Yes) return;
+            }
+
+            // The folder is created only now, so no answer above leaves anything on the drive.
+            try
+            {
+                Directory.CreateDirectory(outputPath);
+            }
+            catch (Exception error)
+            {
+                MessageBox.Show(this, "Please choose a valid recovery output folder.\n\n" + error.Message,
+                    "Output required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
             }
 
             CancellationTokenSource cancel = BeginOperation();

@@ -222,12 +222,12 @@ namespace NtfsRecovery
             return found;
         }
         /// <summary>
-        /// Probes one offset every 4,096 bytes from position and returns true at the first free
-        /// one. A 4 MiB block takes up to 1,024 calls.
+        /// Probes one offset every 512 bytes, the smallest cluster, from position and returns true
+        /// at the first free one. A 4 MiB block takes up to 8,192 calls.
         /// </summary>
         private static bool HasFreeSpace(IFreeSpaceMap freeSpace, long position, int length)
         {
-            for (long step = 0; step < length; step += 4096)
+            for (long step = 0; step < length; step += Sector)
             {
                 if (freeSpace.IsFree(position + step))
                 {

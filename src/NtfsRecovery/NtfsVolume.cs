@@ -255,9 +255,10 @@ namespace NtfsRecovery
                 // forceData is needed because $Bitmap is an in-use file, for which Parse would
                 // otherwise skip the data attribute.
                 FileRecordInfo info = ReadRecord(BitmapRecordNumber, true);
-                if (info == null || info.IsResidentData || info.DataRuns.Count == 0)
+                if (info == null || info.IsResidentData || info.DataRuns.Count == 0 && !info.HasAttributeList)
                     return null;
-                // Resolving appends the extension runs to info.DataRuns before the read below.
+                // Resolving appends the extension runs to info.DataRuns before the read below; the
+                // base record may hold none of them.
                 if (info.HasAttributeList)
                     ResolveAttributeList(info);
 

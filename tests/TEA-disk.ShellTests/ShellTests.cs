@@ -1,14 +1,18 @@
 /*
- * The window jobs that run under Mono with Xvfb: the drive list, the remembered settings, and
- * maximize, restore and close. The page is not drawn here, so the tests call UiBridge as the page
- * would. Minimizing needs a window manager, which Xvfb lacks.
+ * The window jobs that run under Mono with Xvfb: the drive list, the remembered settings, the
+ * same-drive question before recovery, and maximize, restore and close. The page is not drawn
+ * here, so the tests call UiBridge as the page would. Minimizing needs a window manager, which
+ * Xvfb lacks.
  */
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using NtfsRecovery;
 using Xunit;
 
 namespace DeletedFileRecoveryHtml.Tests
@@ -44,6 +48,32 @@ namespace DeletedFileRecoveryHtml.Tests
             UiBridge nextRun = NewBridge(out shell);
             Assert.Equal(@"D:\Saved", nextRun.GetSetting("outputPath"));
             Assert.Equal(string.Empty, nextRun.GetSetting("neverSet"));
+        }
+
+        [Fact]
+        public void NoToTheSameDriveQuestionLeavesTheDriveUntouched()
+        {
+            Form shell;
+            UiBridge bridge = NewBridge(out shell);
+            List<RecoveryCandidate> found = new List<RecoveryCandidate> { new RecoveryCandidate { OriginalPath = "/lost.txt", CanRecover = true } };
+            shell.GetType().GetField("candidates", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(shell, found);
+            string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            List<string> questions = new List<string>();
+            Timer answer = new Timer { Interval = 200 };
+            answer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (open == shell) continue;
+                    questions.Add(open.Text);
+                    open.DialogResult = DialogResult.No;
+                }
+            };
+            answer.Start();
+            bridge.Recover(output, "0", "/");
+            answer.Stop();
+            Assert.Equal(new[] { "Same drive" }, questions);
+            Assert.False(Directory.Exists(output));
         }
 
         [Fact]

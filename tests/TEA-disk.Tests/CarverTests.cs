@@ -93,6 +93,34 @@ namespace NtfsRecovery.Tests
             Assert.Equal(new[] { "Estimated", "Good", "Estimated" }, found.Select(candidate => candidate.Condition));
         }
 
+        /// <summary>A free-space map in which only the listed 512-byte sectors are free.</summary>
+        private class FreeSectors : IFreeSpaceMap
+        {
+            private readonly long[] sectors;
+
+            public FreeSectors(params long[] sectors)
+            {
+                this.sectors = sectors;
+            }
+
+            public bool IsFree(long byteOffset)
+            {
+                return Array.IndexOf(sectors, byteOffset / 512) >= 0;
+            }
+        }
+
+        [Fact]
+        public void AFreeClusterBetweenFourKilobyteStepsIsSearched()
+        {
+            // One-sector clusters, as on a FAT12 floppy: only sector 17 is free.
+            byte[] content = new byte[64 * 1024];
+            Put(content, 17 * 512, Png);
+            List<RecoveryCandidate> found;
+            using (RawVolume volume = Volumes.OpenBytes(content))
+                found = Carve(volume, new FreeSectors(17));
+            Assert.Equal(Png.Length, Assert.Single(found).Size);
+        }
+
         [Fact]
         public void PdfEndMarkerAcrossAReadBlockEdgeIsFound()
         {

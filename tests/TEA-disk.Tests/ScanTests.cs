@@ -176,5 +176,46 @@ namespace NtfsRecovery.Tests
             Assert.False(extension.IsBaseRecord);
             Assert.Equal(0, extension.BaseRecordNumber);
         }
+
+        [Fact]
+        public void ClusterBitmapHeldWhollyInAnExtensionRecordIsRead()
+        {
+            NtfsVolume ntfs;
+            ClusterBitmap expected;
+            using (RawVolume volume = RawVolume.Open(Volumes.Map('N', Volumes.Image("ntfs"))))
+            {
+                ntfs = NtfsVolume.Read(volume, null);
+                expected = ntfs.ReadClusterBitmap(null);
+            }
+            byte[] content = File.ReadAllBytes(Volumes.Image("ntfs"));
+            int bitmapRecord = (int)(ntfs.MftLogicalCluster * ntfs.ClusterSize) + 6 * ntfs.FileRecordSize;
+            int extensionRecord = bitmapRecord + 6 * ntfs.FileRecordSize;
+            // Reserved record 12 becomes an extension of record 6 ($Bitmap) that holds its $DATA.
+            Array.Copy(content, bitmapRecord, content, extensionRecord, ntfs.FileRecordSize);
+            BitConverter.GetBytes(6UL).CopyTo(content, extensionRecord + 0x20);
+            // In record 6 the 72-byte $DATA attribute at 256 becomes a resident $ATTRIBUTE_LIST
+            // whose one entry sends $DATA from VCN 0 to record 12.
+            byte[] list = new byte[72];
+            BitConverter.GetBytes(0x20).CopyTo(list, 0);
+            BitConverter.GetBytes(72).CopyTo(list, 4);
+            list[10] = 24;
+            list[14] = 1;
+            list[16] = 32;
+            list[20] = 24;
+            BitConverter.GetBytes(0x80).CopyTo(list, 24);
+            list[28] = 32;
+            list[31] = 26;
+            list[40] = 12;
+            list[48] = 1;
+            list.CopyTo(content, bitmapRecord + 256);
+
+            using (RawVolume volume = Volumes.OpenBytes(content))
+            {
+                ClusterBitmap bitmap = NtfsVolume.Read(volume, null).ReadClusterBitmap(null);
+                Assert.NotNull(bitmap);
+                for (long cluster = 0; cluster < ntfs.TotalClusters; cluster++)
+                    Assert.Equal(expected.IsAllocated(cluster), bitmap.IsAllocated(cluster));
+            }
+        }
     }
 }
