@@ -36,7 +36,7 @@ namespace NtfsRecovery
             {
                 RecordNumber = 0, OriginalPath = fullPath, RelativePath = relativePath, Size = size,
                 SizeText = NtfsRecoveryEngine.FormatBytes(size), DataSize = size,
-                VolumePath = volumePath, ClusterSize = FatCommon.Unit, Modified = modified,
+                VolumePath = volumePath, ClusterSize = Unit, Modified = modified,
                 Storage = storage, Source = "Deleted entry", Condition = "Unknown",
                 DataRuns = new List<DataRun>()
             };
@@ -317,10 +317,10 @@ namespace NtfsRecovery
         public int Scan(string root, string scope, string volumePath, List<RecoveryCandidate> candidates,
             HashSet<string> seenKeys, Action<string> log, CancellationToken cancel)
         {
-            int recovered = 0;
+            int found = 0;
             // Shared by every ReadDirectory call in the scan, so a cluster is read only once even
             // if several entries or loops point to it.
-            var cycles = new HashSet<uint>();
+            var visited = new HashSet<uint>();
             var pending = new Stack<PendingDirectory>();
             pending.Push(new PendingDirectory()
             {
@@ -331,7 +331,7 @@ namespace NtfsRecovery
                 cancel.ThrowIfCancellationRequested();
                 PendingDirectory dir = pending.Pop();
                 byte[] data;
-                try { data = ReadDirectory(dir, cycles); }
+                try { data = ReadDirectory(dir, visited); }
                 catch (IOException ex)
                 {
                     NtfsRecoveryEngine.SafeLog(log, "Could not read folder " + dir.Path + ": " + ex.Message);
@@ -365,10 +365,10 @@ namespace NtfsRecovery
                     string key = relative + "|fat|" + entry.StartCluster + "|" + entry.Size;
                     if (!seenKeys.Add(key)) continue;
                     candidates.Add(BuildCandidate(entry, fullPath, relative, volumePath));
-                    recovered++;
+                    found++;
                 }
             }
-            return recovered;
+            return found;
         }
 
         /// <summary>
@@ -481,8 +481,7 @@ namespace NtfsRecovery
                 string longName = null;
                 if (parts.Count > 0)
                 {
-                    bool matches = lfnValid && LfnMatches(data, off, lfnChecksum);
-                    if (matches)
+                    if (lfnValid && LfnMatches(data, off, lfnChecksum))
                     {
                         StringBuilder sb = new StringBuilder();
                         // Pieces are stored last part first, so they are joined in reverse order
@@ -775,7 +774,7 @@ namespace NtfsRecovery
         public int Scan(string root, string scope, string volumePath, List<RecoveryCandidate> candidates,
             HashSet<string> seenKeys, Action<string> log, CancellationToken cancel)
         {
-            int recovered = 0;
+            int found = 0;
             var visited = new HashSet<uint>();
             var pending = new Stack<PendingDirectory>();
             pending.Push(new PendingDirectory() { Path = root.TrimEnd('\\'), FirstCluster = rootCluster });
@@ -818,10 +817,10 @@ namespace NtfsRecovery
                     string key = relative + "|exfat|" + entry.FirstCluster + "|" + entry.Size;
                     if (!seenKeys.Add(key)) continue;
                     candidates.Add(BuildCandidate(entry, fullPath, relative, volumePath));
-                    recovered++;
+                    found++;
                 }
             }
-            return recovered;
+            return found;
         }
 
         /// <summary>
@@ -902,10 +901,10 @@ namespace NtfsRecovery
                 // entries for 255 characters; it must also fit in the data.
                 if (secondary < 2 || secondary > 18 || offset + (secondary + 1) * 32 > data.Length)
                 { offset += 32; continue; }
-                int info = offset + 32;
+                int stream = offset + 32;
                 // The next slot must be a stream extension in the same deleted-or-live state as
                 // the file entry.
-                if ((data[info] & 0x7F) != 0x40 || ((data[info] & 0x80) == 0) != deleted) { offset += 32; continue; }
+                if ((data[stream] & 0x7F) != 0x40 || ((data[stream] & 0x80) == 0) != deleted) { offset += 32; continue; }
                 ExFatEntry entry = new ExFatEntry();
                 entry.IsDeleted = deleted;
                 // Attribute bit 0x10 marks a directory.
@@ -916,10 +915,10 @@ namespace NtfsRecovery
                 entry.Modified = FatCommon.FromDos((int)(ts >> 16), (int)(ts & 0xFFFF));
                 // Flag bit 0x02 in the stream entry means the clusters are contiguous and not
                 // listed in the FAT.
-                entry.NoFatChain = (data[info + 1] & 0x02) != 0;
-                int nameLength = data[info + 3];
-                entry.FirstCluster = BitConverter.ToUInt32(data, info + 20);
-                entry.Size = (long)BitConverter.ToUInt64(data, info + 24);
+                entry.NoFatChain = (data[stream + 1] & 0x02) != 0;
+                int nameLength = data[stream + 3];
+                entry.FirstCluster = BitConverter.ToUInt32(data, stream + 20);
+                entry.Size = (long)BitConverter.ToUInt64(data, stream + 24);
                 var name = new StringBuilder(nameLength);
                 // Name slots start two entries after the file entry; reading stops at the first
                 // slot that is not a name entry.

@@ -639,7 +639,7 @@ namespace NtfsRecovery
         /// Walks the image file directories breadth first from the first one, visiting at most 64
         /// distinct directories. The size is the furthest byte any of them accounts for: directory
         /// bodies, out-of-line values, image data from the offset and length tags, and the
-        /// exifOffset and idfdOffset pair. All offsets are relative to s. The extension is then
+        /// JPEG thumbnail's offset and length. All offsets are relative to s. The extension is then
         /// chosen from header bytes, a marker tag or the maker text.
         /// </summary>
         private static CarveResult Tiff(VolumeReader r, long s)
@@ -683,8 +683,8 @@ namespace NtfsRecovery
                 extent = Math.Max(extent, position + 2 + tags * 12L + 4);
                 long[] offsets = null;
                 long[] lengths = null;
-                long exifOffset = -1;
-                long idfdOffset = -1;
+                long jpegOffset = -1;
+                long jpegLength = -1;
                 for (int index = 0; index < tags; index++)
                 {
                     long entry = s + position + 2 + index * 12;
@@ -723,10 +723,10 @@ namespace NtfsRecovery
                             lengths = ReadTiffValues(r, s + atOffset, count, type, little);
                             break;
                         case 0x0201:
-                            exifOffset = raw;
+                            jpegOffset = raw;
                             break;
                         case 0x0202:
-                            idfdOffset = raw;
+                            jpegLength = raw;
                             break;
                         // Pointers to further directories: sub-IFDs, EXIF and GPS.
                         case 0x014A:
@@ -762,9 +762,9 @@ namespace NtfsRecovery
                     }
                 }
                 // These two values are added together, as an offset plus a length.
-                if (exifOffset > 0 && idfdOffset > 0)
+                if (jpegOffset > 0 && jpegLength > 0)
                 {
-                    extent = Math.Max(extent, exifOffset + idfdOffset);
+                    extent = Math.Max(extent, jpegOffset + jpegLength);
                     data = true;
                 }
                 // The next-directory pointer follows the last entry. Zero, values below 8 and
@@ -884,10 +884,10 @@ namespace NtfsRecovery
                     probe++;
                 }
                 end = probe;
-                int byte1 = r.U8(probe);
-                if (byte1 < '0' || byte1 > '9')
+                int next = r.U8(probe);
+                if (next < '0' || next > '9')
                 {
-                    if (byte1 != 'x' && byte1 != '%')
+                    if (next != 'x' && next != '%')
                     {
                         break;
                     }
@@ -976,10 +976,10 @@ namespace NtfsRecovery
                 }
                 else if (head == 0x06054B50)
                 {
-                    int commentEnd = r.U16LE(position + 20);
+                    int commentLength = r.U16LE(position + 20);
                     // Math.Max keeps a failed comment-length read, which comes back negative, from
                     // shortening the size.
-                    return CarveResult.ExactSize(ZipExtension(names, mimeType), position + 22 + Math.Max(0, commentEnd) - s);
+                    return CarveResult.ExactSize(ZipExtension(names, mimeType), position + 22 + Math.Max(0, commentLength) - s);
                 }
                 else
                 {
@@ -1025,12 +1025,12 @@ namespace NtfsRecovery
                     // extension.
                     for (int count = 0; count < 4000 && r.U32LE(entry) == 0x02014B50; count++)
                     {
-                        int l = r.U16LE(entry + 28);
-                        names.Add(r.Ascii(entry + 46, Math.Min(l, 128)));
-                        entry += 46 + l + r.U16LE(entry + 30) + r.U16LE(entry + 32);
+                        int nameLength = r.U16LE(entry + 28);
+                        names.Add(r.Ascii(entry + 46, Math.Min(nameLength, 128)));
+                        entry += 46 + nameLength + r.U16LE(entry + 30) + r.U16LE(entry + 32);
                     }
-                    int commentEnd = r.U16LE(eocd + 20);
-                    return CarveResult.ExactSize(ZipExtension(names, mimeType), eocd + 22 + commentEnd - s);
+                    int commentLength = r.U16LE(eocd + 20);
+                    return CarveResult.ExactSize(ZipExtension(names, mimeType), eocd + 22 + commentLength - s);
                 }
                 from = eocd + 4;
             }
@@ -1120,21 +1120,21 @@ namespace NtfsRecovery
                 long position = s + 8;
                 for (int count = 0; count < 1000000; count++)
                 {
-                    long checksum = position + 4;
-                    // VarInt moves checksum past each value it reads.
-                    long headerSize = r.VarInt(ref checksum);
-                    long valuesAt = checksum;
-                    long headerType = r.VarInt(ref checksum);
-                    long flags = r.VarInt(ref checksum);
+                    long cursor = position + 4;
+                    // VarInt moves cursor past each value it reads.
+                    long headerSize = r.VarInt(ref cursor);
+                    long valuesAt = cursor;
+                    long headerType = r.VarInt(ref cursor);
+                    long flags = r.VarInt(ref cursor);
                     if (headerSize <= 0 || headerSize > 2097152 || headerType < 1 || headerType > 5 || flags < 0)
                     {
                         return null;
                     }
                     if ((flags & 0x0001) != 0)
                     {
-                        r.VarInt(ref checksum);
+                        r.VarInt(ref cursor);
                     }
-                    long dataSize = (flags & 0x0002) != 0 ? r.VarInt(ref checksum) : 0;
+                    long dataSize = (flags & 0x0002) != 0 ? r.VarInt(ref cursor) : 0;
                     if (dataSize < 0)
                     {
                         return null;
@@ -1274,7 +1274,7 @@ namespace NtfsRecovery
                 return null;
             }
             // The file ends where its headers, its last section or its certificate table do.
-            long plain = r.U32LE(optional + 60);
+            long extent = r.U32LE(optional + 60);
             long table = optional + optionalSize;
             for (int index = 0; index < sections; index++)
             {
@@ -1284,29 +1284,29 @@ namespace NtfsRecovery
                 long rawOffset = r.U32LE(table + index * 40 + 20);
                 if (rawOffset > 0 && raw > 0)
                 {
-                    plain = Math.Max(plain, rawOffset + raw);
+                    extent = Math.Max(extent, rawOffset + raw);
                 }
             }
             // The data directories follow the fixed optional fields, 96 or 112 bytes in depending
             // on the magic. Each directory is 8 bytes, so entry 4 holds the certificate table,
             // whose offset is a file position.
-            long magicOffset = optional + (magic == 0x010B ? 96 : 112);
+            long directoryTable = optional + (magic == 0x010B ? 96 : 112);
             long dataDirectories = r.U32LE(optional + (magic == 0x010B ? 92 : 108));
             if (dataDirectories > 4)
             {
-                long certificateOffset = r.U32LE(magicOffset + 8 * 4);
-                long certificateSize = r.U32LE(magicOffset + 8 * 4 + 4);
+                long certificateOffset = r.U32LE(directoryTable + 8 * 4);
+                long certificateSize = r.U32LE(directoryTable + 8 * 4 + 4);
                 if (certificateOffset > 0 && certificateSize > 0)
                 {
-                    plain = Math.Max(plain, certificateOffset + certificateSize);
+                    extent = Math.Max(extent, certificateOffset + certificateSize);
                 }
             }
-            if (plain <= 0 || plain > (2L << 30))
+            if (extent <= 0 || extent > (2L << 30))
             {
                 return null;
             }
             // Characteristic bit 0x2000 selects dll; without it the file is named exe.
-            return CarveResult.ExactSize((characteristics & 0x2000) != 0 ? "dll" : "exe", plain);
+            return CarveResult.ExactSize((characteristics & 0x2000) != 0 ? "dll" : "exe", extent);
         }
         /// <summary>
         /// Top-level box types that the walk accepts; any other type ends the walk.
