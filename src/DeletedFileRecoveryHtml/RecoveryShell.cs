@@ -536,7 +536,7 @@ namespace DeletedFileRecoveryHtml
                     {
                         label = d.VolumeLabel;
                         format = d.DriveFormat;
-                        size = NtfsRecovery.NtfsRecoveryEngine.FormatBytes(d.TotalSize);
+                        size = NtfsRecoveryEngine.FormatBytes(d.TotalSize);
                     }
                 }
                 catch { }

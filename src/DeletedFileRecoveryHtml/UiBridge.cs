@@ -147,7 +147,7 @@ namespace DeletedFileRecoveryHtml {
         private static string ShowModern(IWin32Window owner, string title, string okLabel, string initialPath) {
             // If the created object does not support IFileDialog, the cast throws
             // InvalidCastException, which Show catches.
-            IFileDialog dialog = (IFileDialog)(object)new FileOpenDialogCoClass();
+            IFileDialog dialog = (IFileDialog)new FileOpenDialogCoClass();
             try {
                 uint options;
                 dialog.GetOptions(out options);

@@ -1099,7 +1099,7 @@ namespace NtfsRecovery
                         added = r.U32LE(position + 7);
                         if (type == 0x74 && (flags & 0x0100) != 0)
                         {
-                            added += ((long)r.U32LE(position + 32)) << 32;
+                            added += r.U32LE(position + 32) << 32;
                         }
                     }
                     position += size + added;

@@ -393,7 +393,7 @@ namespace NtfsRecovery
             // Example: bytes 00 FF with count 2 assemble to 0xFF00, which sign-extends to -256.
             long value = 0;
             for (int i = 0; i < count; i++)
-                value |= ((long)(unchecked((sbyte)bytes[offset + i])) & 0xFF) << (8 * i);
+                value |= (long)bytes[offset + i] << (8 * i);
 
             // Sign-extend if the high bit of the last byte is set.
             if (count > 0 && count < 8 && (bytes[offset + count - 1] & 0x80) != 0)
